@@ -23,14 +23,15 @@ namespace ValroVia
         private System.ComponentModel.IContainer components = null;
         public Service1()
         {
+            InitializeComponent();
             ServiceName = ConfigurationManager.AppSettings["ServiceName"];
             EventLog.Log = ConfigurationManager.AppSettings["ServiceName"];
             int timerTrickMin = FunctionClassObj.StringToInt(ConfigurationManager.AppSettings["TimerTickMin"]);
-            // With no TracingFolder set the folder stays empty, so Directory.Exists is false and
-            // CreateDirectory is called with an empty path.
+            // With no TracingFolder set the folder stays empty, no folder is made and the trace
+            // files go to the root folder.
             if (!string.IsNullOrEmpty(Convert.ToString(ConfigurationManager.AppSettings["TracingFolder"])))
                 sTracingFolder = ConfigurationManager.AppSettings["TracingFolder"].ToString();
-            if (!Directory.Exists(sTracingFolder)) Directory.CreateDirectory(sTracingFolder);
+            if (sTracingFolder != "" && !Directory.Exists(sTracingFolder)) Directory.CreateDirectory(sTracingFolder);
 
             // TimerTickMin is in minutes, so 5 gives 300000 ms. A tick value of zero makes the
             // Timer constructor throw.
@@ -39,7 +40,6 @@ namespace ValroVia
 
             timer1.Start();
             timer1.AutoReset = true;
-            InitializeComponent();
         }
 
         /// <summary>
@@ -303,8 +303,8 @@ namespace ValroVia
         }
 
         /// <summary>
-        /// Sets ServiceName to "Service1", which replaces the configured name set earlier in the
-        /// constructor.
+        /// Sets ServiceName to "Service1", which the constructor then replaces with the configured
+        /// name.
         /// </summary>
         private void InitializeComponent()
         {
