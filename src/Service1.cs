@@ -26,7 +26,7 @@ namespace ValroVia
             InitializeComponent();
             ServiceName = ConfigurationManager.AppSettings["ServiceName"];
             EventLog.Log = ConfigurationManager.AppSettings["ServiceName"];
-            int timerTrickMin = FunctionClassObj.StringToInt(ConfigurationManager.AppSettings["TimerTickMin"]);
+            int timerTickMin = FunctionClassObj.StringToInt(ConfigurationManager.AppSettings["TimerTickMin"]);
             // With no TracingFolder set the folder stays empty, no folder is made and the trace
             // files go to the root folder.
             if (!string.IsNullOrEmpty(Convert.ToString(ConfigurationManager.AppSettings["TracingFolder"])))
@@ -35,7 +35,7 @@ namespace ValroVia
 
             // TimerTickMin is in minutes, so 5 gives 300000 ms. A tick value of zero makes the
             // Timer constructor throw.
-            timer1 = new System.Timers.Timer(timerTrickMin * 60000);
+            timer1 = new System.Timers.Timer(timerTickMin * 60000);
             this.timer1.Elapsed += new System.Timers.ElapsedEventHandler(this.Timer1_Elapsed);
 
             timer1.Start();
