@@ -98,7 +98,7 @@ namespace ValroVia
         public void CallAPI()
         {
             DataTable dt = FunctionClassObj.GetData("select pid from process where process_status=1 AND Check_DNC=1");
-            DataTable dtTemp1 = FunctionClassObj.GetData("SELECT ELVARO_API_EMAIL_ID,ELVARO_API_KEY,ELVARO_DND_API FROM Company_Setup");
+            DataTable dtCompanySetup = FunctionClassObj.GetData("SELECT ELVARO_API_EMAIL_ID,ELVARO_API_KEY,ELVARO_DND_API FROM Company_Setup");
             try
             {
                 for (int k = 0; k < dt.Rows.Count; k++)
@@ -110,23 +110,23 @@ namespace ValroVia
                     if (FunctionClassObj.IsTableExist("Process_" + dt.Rows[k]["pid"].ToString() + "_Master"))
                     {
                         string response = ""; int finalCount = 0; int cntUpdate = 0;
-                        DataTable dttemp = FunctionClassObj.GetData("SELECT Row_number() OVER(ORDER BY Master_Id) SRNo,Phone_No from process_" + dt.Rows[k]["pid"].ToString() + "_Master WHERE isnumeric(Phone_No)=1");
-                        if (dttemp.Rows.Count > 0)
+                        DataTable dtMaster = FunctionClassObj.GetData("SELECT Row_number() OVER(ORDER BY Master_Id) SRNo,Phone_No from process_" + dt.Rows[k]["pid"].ToString() + "_Master WHERE isnumeric(Phone_No)=1");
+                        if (dtMaster.Rows.Count > 0)
                         {
                             // Sends at most 5000 numbers per request. SRNo starts at 1, so batch 0
                             // covers 1 to 4999 and each later batch holds 5000. For 12000 rows
                             // cntCheck is 2, and three batches cover rows up to 14999.
-                            if (dttemp.Rows.Count > 5000)
+                            if (dtMaster.Rows.Count > 5000)
                             {
-                                int cntCheck = dttemp.Rows.Count / 5000;
+                                int cntCheck = dtMaster.Rows.Count / 5000;
                                 // The extra iteration picks up the remainder. When the count
                                 // divides exactly it is empty and is skipped by the row check.
                                 for (int i = 0; i < cntCheck + 1; i++)
                                 {
-                                    DataTable dtloop = FunctionClassObj.FilterRecords(dttemp, "SRNo>=" + 5000 * i + " AND SRNo<" + 5000 * (i + 1));
+                                    DataTable dtloop = FunctionClassObj.FilterRecords(dtMaster, "SRNo>=" + 5000 * i + " AND SRNo<" + 5000 * (i + 1));
                                     if (dtloop.Rows.Count > 0)
                                     {
-                                        FilterRecords(dtloop, out response, out cntUpdate, dt.Rows[k]["pid"].ToString(), dtTemp1);
+                                        FilterRecords(dtloop, out response, out cntUpdate, dt.Rows[k]["pid"].ToString(), dtCompanySetup);
                                         finalCount += cntUpdate;
                                     }
 
@@ -134,7 +134,7 @@ namespace ValroVia
                             }
                             else
                             {
-                                FilterRecords(dttemp, out response, out cntUpdate, dt.Rows[k]["pid"].ToString(), dtTemp1);
+                                FilterRecords(dtMaster, out response, out cntUpdate, dt.Rows[k]["pid"].ToString(), dtCompanySetup);
                                 finalCount = cntUpdate;
                             }
 
@@ -144,9 +144,9 @@ namespace ValroVia
                 }
 
             }
-            catch (Exception msg)
+            catch (Exception ex)
             {
-                traceWithTime("Error :" + msg.Message + msg.InnerException);
+                traceWithTime("Error :" + ex.Message + ex.InnerException);
             }
         }
 
@@ -202,14 +202,14 @@ namespace ValroVia
         }
 
         /*DND API*/
-        public void FilterRecords(DataTable dt, out string response, out int CntUpdate, string PID, DataTable dtTemp1)
+        public void FilterRecords(DataTable dt, out string response, out int CntUpdate, string PID, DataTable dtCompanySetup)
         {
           
 
             // Only the first Company_Setup row is used. An empty table throws here.
-            string ELVARO_API_EMAIL_ID = dtTemp1.Rows[0]["ELVARO_API_EMAIL_ID"].ToString();
-            string ELVARO_API_KEY = dtTemp1.Rows[0]["ELVARO_API_KEY"].ToString();
-            string ELVARO_DND_API = dtTemp1.Rows[0]["ELVARO_DND_API"].ToString();
+            string ELVARO_API_EMAIL_ID = dtCompanySetup.Rows[0]["ELVARO_API_EMAIL_ID"].ToString();
+            string ELVARO_API_KEY = dtCompanySetup.Rows[0]["ELVARO_API_KEY"].ToString();
+            string ELVARO_DND_API = dtCompanySetup.Rows[0]["ELVARO_DND_API"].ToString();
             CntUpdate = 0;
             response = "";
             // An empty API key skips the call and leaves both outputs at their defaults.
