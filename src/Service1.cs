@@ -29,8 +29,8 @@ namespace ValroVia
             int timerTickMin = FunctionClassObj.StringToInt(ConfigurationManager.AppSettings["TimerTickMin"]);
             // With no TracingFolder set the folder stays empty, no folder is made and the trace
             // files go to the root folder.
-            if (!string.IsNullOrEmpty(Convert.ToString(ConfigurationManager.AppSettings["TracingFolder"])))
-                sTracingFolder = ConfigurationManager.AppSettings["TracingFolder"].ToString();
+            if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["TracingFolder"]))
+                sTracingFolder = ConfigurationManager.AppSettings["TracingFolder"];
             if (sTracingFolder != "" && !Directory.Exists(sTracingFolder)) Directory.CreateDirectory(sTracingFolder);
 
             // TimerTickMin is in minutes, so 5 gives 300000 ms. A tick value of zero makes the
@@ -71,7 +71,6 @@ namespace ValroVia
                 {
                     if (!GetThread.IsAlive)
                     {
-                        GetThread = null;
                         GetThread = new Thread(new ThreadStart(CallAPI));
                         GetThread.Start();
                     }
@@ -79,7 +78,6 @@ namespace ValroVia
                 }
                 else
                 {
-                    GetThread = null;
                     GetThread = new Thread(new ThreadStart(CallAPI));
                     GetThread.Start();
                 }
