@@ -69,11 +69,11 @@ namespace ValroVia
         /// installutil, not the service. A missing key throws a NullReferenceException and aborts
         /// the install.
         /// </summary>
-        public string GetServiceNameAppConfig(string serviceName)
+        public string GetServiceNameAppConfig(string key)
         {            
             var configFile = System.Configuration.ConfigurationManager.OpenExeConfiguration(Assembly.GetAssembly(typeof(ProjectInstaller)).Location);
             var settings = configFile.AppSettings.Settings;
-            return settings[serviceName].Value;
+            return settings[key].Value;
         }
     }
 }
